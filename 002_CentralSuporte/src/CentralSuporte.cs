@@ -690,7 +690,7 @@ namespace CentralSuporte
             // Appending the separator keeps a sibling folder such as "stage-abc2" from passing the
             // prefix check meant for "stage-abc". Each entry's full path must start with this
             // root, or extraction stops with an exception.
-            string root = Path.GetFullPath(destinationRoot).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(destinationRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (ZipArchive archive = ZipFile.OpenRead(packagePath))
             {
                 foreach (ZipArchiveEntry entry in archive.Entries)

@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace CentralSuporte
@@ -37,9 +38,15 @@ namespace CentralSuporte
         private Label _devicePublicIp;
         private Label _deviceAnyDesk;
         private System.Windows.Forms.Timer _heartbeatTimer;
+        private readonly bool _runInBackground;
 
-        public MainForm()
+        /// <summary>
+        /// runInBackground keeps the window hidden at start, with only the tray icon. A signal on
+        /// openRequest, sent by a second foreground start, shows the window as "Abrir" does.
+        /// </summary>
+        public MainForm(bool runInBackground, EventWaitHandle openRequest)
         {
+            _runInBackground = runInBackground;
             _profile = ClientProfile.Load();
             _api = new ApiClient();
             _machine = MachineInfo.Collect(null);
@@ -62,8 +69,24 @@ namespace CentralSuporte
 
             BuildWorkstation();
             // Registration waits until the window has been shown and awaits the server without
-            // blocking the UI thread.
-            Shown += async delegate { await InitializeDeviceAsync(); };
+            // blocking the UI thread. A background start registers in SetVisibleCore instead.
+            Shown += async delegate { if (!_runInBackground) await InitializeDeviceAsync(); };
+            // The synchronization context belongs to the UI thread, so the window is shown there.
+            SynchronizationContext ui = SynchronizationContext.Current;
+            ThreadPool.RegisterWaitForSingleObject(openRequest, delegate { ui.Post(delegate { ShowFromTray(); }, null); }, null, Timeout.Infinite, false);
+        }
+
+        protected override void SetVisibleCore(bool value)
+        {
+            // The first show of a background start only creates the handle and links the machine.
+            if (_runInBackground && !IsHandleCreated)
+            {
+                CreateHandle();
+                base.SetVisibleCore(false);
+                var link = InitializeDeviceAsync();
+                return;
+            }
+            base.SetVisibleCore(value);
         }
 
         private void BuildWorkstation()
@@ -176,9 +199,9 @@ namespace CentralSuporte
         }
         private async System.Threading.Tasks.Task InitializeDeviceAsync()
         {
-            // Without a device key the machine is neither registered nor given a heartbeat timer.
-            // The categories box keeps its placeholder entry, whose id is 0.
-            if (string.IsNullOrWhiteSpace(_profile.DeviceKey)) { _deviceConnectionStatus.Text = "●  Aplicativo ainda não vinculado a uma empresa"; _deviceConnectionStatus.ForeColor = Color.Firebrick; return; }
+            // Without a device token or key the machine is neither registered nor given a heartbeat
+            // timer. The categories box keeps its placeholder entry, whose id is 0.
+            if (!_profile.HasDeviceCredential) { _deviceConnectionStatus.Text = "●  Aplicativo ainda não vinculado a uma empresa"; _deviceConnectionStatus.ForeColor = Color.Firebrick; return; }
             try
             {
                 // The public IP the server reports replaces the one collected locally, and the

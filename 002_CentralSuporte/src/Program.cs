@@ -92,7 +92,7 @@ namespace CentralSuporte
 
                 try
                 {
-                    Application.Run(new WebAppForm(
+                    Application.Run(new MainForm(
                         runInBackground,
                         openRequest
                     ));

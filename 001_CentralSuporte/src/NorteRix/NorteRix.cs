@@ -116,9 +116,9 @@ namespace NorteRix
 
         private static void ExtractPayload(string destinationRoot)
         {
-            // The trailing backslash stops a sibling such as "dir-evil" from passing the prefix
+            // The trailing separator stops a sibling such as "dir-evil" from passing the prefix
             // check.
-            string root = Path.GetFullPath(destinationRoot).TrimEnd('\\') + '\\';
+            string root = Path.GetFullPath(destinationRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (Stream input = OpenPayload())
             using (var archive = new ZipArchive(input, ZipArchiveMode.Read))
             {

@@ -20,7 +20,7 @@ HOST = "painel.suporte.example"
 
 with open(os.path.join(HERE, "empresas.json"), encoding="utf-8") as source:
     COMPANIES = json.load(source)["empresas"]
-device_tokens = {}   # cliente_token -> company id, from the installer's enrollment
+device_tokens = {t: c["id"] for c in COMPANIES for t in c.get("tokens", [])}  # cliente_token -> company id, also from enrollment
 manager_tokens = {}  # X-Central-Token -> company id, from login
 tickets = []
 restarts = []

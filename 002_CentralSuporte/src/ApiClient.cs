@@ -604,7 +604,9 @@ namespace CentralSuporte
             {
                 // Any deserialization error is replaced with one generic message, and the original
                 // exception is dropped.
-                result = _json.Deserialize<Dictionary<string, object>>(content);
+                // DeserializeObject gives JSON arrays as object[], the type the callers read, under
+                // Mono as well.
+                result = (Dictionary<string, object>)_json.DeserializeObject(content);
             }
             catch
             {

@@ -692,11 +692,12 @@ namespace CentralSuporte
                 Padding = new Padding(30)
             };
             Controls.Add(_content);
-            // Controls are added in this order and the header is brought to the front, so docking
-            // fills the left with the sidebar, the top with the header, and the rest with the
-            // content panel.
+            // Docking runs from the back of the z-order to the front, so with the content panel in
+            // front of the header, the sidebar fills the left, the header the top, and the content
+            // panel the rest.
             Controls.Add(header);
             header.BringToFront();
+            _content.BringToFront();
 
             _logo = new PictureBox
             {

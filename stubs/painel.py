@@ -1,6 +1,7 @@
 """Stand-in for the support panel server (https://painel.suporte.example/api/app.php), which
 can't be had here. It answers the actions the client and the installer call, with state kept in
-memory: companies come from empresas.json, tokens and tickets are made while it runs. It also
+memory: companies (and any device tokens they list) come from empresas.json; enrollment tokens,
+login tokens and tickets are made while it runs. It also
 serves the brand's logo and, for download.anydesk.com, the signed AnyDesk stand-in.
 
 python3 painel.py --cert server.pem --key server.key [--anydesk AnyDesk.exe] [--port 443]"""

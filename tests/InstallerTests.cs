@@ -1,7 +1,6 @@
 extern alias installer;
 
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -31,17 +30,7 @@ namespace CentralSuporte.Tests
         /// <summary>The install starts the client it installed; the test closes it.</summary>
         private static void CloseInstalledClient()
         {
-            foreach (Process process in Process.GetProcesses())
-            {
-                using (process)
-                {
-                    try
-                    {
-                        if (File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains(Directory90)) process.Kill();
-                    }
-                    catch (IOException) { }
-                }
-            }
+            TestProfile.Kill(Directory90);
         }
 
         [Fact]

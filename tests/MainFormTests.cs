@@ -1,4 +1,9 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace CentralSuporte.Tests
@@ -22,6 +27,53 @@ namespace CentralSuporte.Tests
 
                 openRequest.Set();
                 TestProfile.WaitFor(() => TestProfile.OnUi(() => form.Visible), "A janela não foi aberta.");
+                TestProfile.Stop(form);
+            }
+        }
+
+        /// <summary>The installer that the stub server hands out as download.anydesk.com (stubs/setup.sh).</summary>
+        private const string ServedAnyDesk = "/tmp/centralsuporte-stubs/AnyDesk-signed.exe";
+
+        private static Form MessageBoxShown(string caption)
+        {
+            return TestProfile.OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(box => box.Text == caption));
+        }
+
+        /// <summary>"Baixar AnyDesk", answered "Sim" in its question box.</summary>
+        private static void DownloadAnyDesk(MainForm form)
+        {
+            MethodInfo download = typeof(MainForm).GetMethod("DownloadAndRunAnyDeskAsync", BindingFlags.NonPublic | BindingFlags.Instance);
+            Task.Run(() => TestProfile.OnUi(() => download.Invoke(form, new object[] { new Button() })));
+            TestProfile.WaitFor(() => MessageBoxShown("Instalar AnyDesk") != null, "A confirmação do download não apareceu.");
+            TestProfile.OnUi(() => MessageBoxShown("Instalar AnyDesk").DialogResult = DialogResult.Yes);
+        }
+
+        [Fact]
+        public void AnyDeskRunsOnlyWhenItsSignatureCoversTheDownloadedFile()
+        {
+            TestProfile.Write(TestProfile.DeviceKey, null);
+            byte[] signed = File.ReadAllBytes(ServedAnyDesk);
+            using (var openRequest = new EventWaitHandle(false, EventResetMode.AutoReset))
+            {
+                MainForm form = TestProfile.Start(false, openRequest);
+                DownloadAnyDesk(form);
+                TestProfile.WaitFor(() => TestProfile.Kill("AnyDesk-Suporte.exe") > 0, "O instalador assinado do AnyDesk não foi aberto.");
+
+                // A damaged download: one byte of the DOS stub's text differs from what was signed.
+                byte[] damaged = (byte[])signed.Clone();
+                damaged[0x60] ^= 0x20;
+                File.WriteAllBytes(ServedAnyDesk, damaged);
+                try
+                {
+                    DownloadAnyDesk(form);
+                    TestProfile.WaitFor(() => MessageBoxShown("Não foi possível instalar o AnyDesk") != null, "O instalador alterado não foi recusado.");
+                    Assert.Equal(0, TestProfile.Kill("AnyDesk-Suporte.exe"));
+                    TestProfile.OnUi(() => MessageBoxShown("Não foi possível instalar o AnyDesk").DialogResult = DialogResult.OK);
+                }
+                finally
+                {
+                    File.WriteAllBytes(ServedAnyDesk, signed);
+                }
                 TestProfile.Stop(form);
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -82,6 +83,24 @@ namespace CentralSuporte.Tests
         private static IEnumerable<Control> Descendants(Control parent)
         {
             return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+        }
+
+        /// <summary>Kills the processes whose command line holds the text; returns how many.</summary>
+        internal static int Kill(string commandLine)
+        {
+            int killed = 0;
+            foreach (Process process in Process.GetProcesses())
+            {
+                using (process)
+                {
+                    try
+                    {
+                        if (File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains(commandLine)) { process.Kill(); killed++; }
+                    }
+                    catch (IOException) { }
+                }
+            }
+            return killed;
         }
 
         internal static void WaitFor(Func<bool> condition, string what)

@@ -391,10 +391,10 @@ namespace CentralSuporte
                 profile.Name = GetText(data, "nome", profile.Name);
                 profile.SupportText = GetText(data, "texto_suporte", profile.SupportText);
                 profile.DeviceKey = GetText(data, "chave_dispositivo", profile.DeviceKey);
-                // The credential is loaded only when cliente.json exists. Any failure in Load,
-                // including Unprotect or Validate, is swallowed by the catch below and leaves
-                // later fields at their defaults.
-                profile.ClientToken = DeviceCredential.Load(AppDomain.CurrentDomain.BaseDirectory);
+                // The credential is loaded only when cliente.json exists. A credential that fails
+                // to load (another user or machine, a damaged file) leaves the token empty, and
+                // the colours and logo below still apply.
+                try { profile.ClientToken = DeviceCredential.Load(AppDomain.CurrentDomain.BaseDirectory); } catch { }
                 profile.PrimaryColor = ParseColor(GetText(data, "cor_primaria", string.Empty), profile.PrimaryColor);
                 profile.AccentColor = ParseColor(GetText(data, "cor_destaque", string.Empty), profile.AccentColor);
                 string logo = GetText(data, "logo", string.Empty);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -95,6 +96,8 @@ namespace CentralSuporte
             // InitializeDeviceAsync, which creates a new heartbeat timer. The old timer is stopped
             // and disposed here so that two timers never send heartbeats at the same time.
             if (_heartbeatTimer != null) { _heartbeatTimer.Stop(); _heartbeatTimer.Dispose(); _heartbeatTimer = null; }
+            // The previous screen's controls are disposed, so their window handles are released.
+            foreach (Control control in Controls.Cast<Control>().ToArray()) control.Dispose();
             Controls.Clear();
             AcceptButton = null;
             var left = new Panel { Dock = DockStyle.Left, Width = 500, BackColor = Color.FromArgb(13, 35, 60) };
@@ -213,10 +216,10 @@ namespace CentralSuporte
                 _deviceConnectionStatus.Text = "●  Máquina vinculada · status enviado agora"; _deviceConnectionStatus.ForeColor = Color.FromArgb(36,140,65); LoadDeviceCategories(response);
                 // 300000 ms means a heartbeat every 5 minutes. A failed heartbeat only changes the
                 // status text and colour. The timer keeps running, so the next successful tick
-                // sets the text again.
+                // sets the text and colour again.
                 _heartbeatTimer = new System.Windows.Forms.Timer { Interval = 300000 };
                 _heartbeatTimer.Tick += async delegate {
-                    try { var heartbeat=await _api.HeartbeatAsync(_profile,_machine); _machine.SetPublicIp(ClientProfile.GetText(heartbeat,"ip_publico",string.Empty)); if(_devicePublicIp!=null) _devicePublicIp.Text=_machine.PublicIp; _deviceConnectionStatus.Text = "●  Máquina vinculada · status atualizado " + DateTime.Now.ToString("HH:mm"); }
+                    try { var heartbeat=await _api.HeartbeatAsync(_profile,_machine); _machine.SetPublicIp(ClientProfile.GetText(heartbeat,"ip_publico",string.Empty)); if(_devicePublicIp!=null) _devicePublicIp.Text=_machine.PublicIp; _deviceConnectionStatus.Text = "●  Máquina vinculada · status atualizado " + DateTime.Now.ToString("HH:mm"); _deviceConnectionStatus.ForeColor = Color.FromArgb(36,140,65); }
                     catch { _deviceConnectionStatus.Text = "●  Sem comunicação com o servidor"; _deviceConnectionStatus.ForeColor = Color.FromArgb(180,100,20); }
                 };
                 _heartbeatTimer.Start();
@@ -248,10 +251,17 @@ namespace CentralSuporte
                 // exception reaches the catch below, and the installer is not started.
                 var certificate=new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(destination));
                 string subject=certificate.Subject ?? string.Empty;
+                // The signature must also cover this very file: the signed data passes its
+                // signer's check, and the Authenticode digest it holds equals the file's own, the
+                // image hashed without its checksum, its certificate table entry and that table.
+                byte[] image=File.ReadAllBytes(destination); int header=BitConverter.ToInt32(image,0x3C)+24, entry=header+(BitConverter.ToUInt16(image,header)==0x20B?144:128), table=BitConverter.ToInt32(image,entry);
+                var signature=new System.Security.Cryptography.Pkcs.SignedCms(); signature.Decode(image.Skip(table+8).Take(BitConverter.ToInt32(image,entry+4)-8).ToArray()); signature.CheckSignature(true);
+                byte[] digest; using(HashAlgorithm hash=HashAlgorithm.Create(signature.SignerInfos[0].DigestAlgorithm.FriendlyName)){ hash.TransformBlock(image,0,header+64,null,0); hash.TransformBlock(image,header+68,entry-header-68,null,0); hash.TransformFinalBlock(image,entry+8,table-entry-8); digest=hash.Hash; }
+                byte[] signedDigest=signature.ContentInfo.Content.Skip(signature.ContentInfo.Content.Length-digest.Length).ToArray();
                 // The installer runs only when the signer subject contains "AnyDesk" or
-                // "philandro" (case-insensitive) and the certificate chain passes Verify(). Either
-                // check failing blocks the launch.
-                if((subject.IndexOf("AnyDesk",StringComparison.OrdinalIgnoreCase)<0 && subject.IndexOf("philandro",StringComparison.OrdinalIgnoreCase)<0) || !certificate.Verify())
+                // "philandro" (case-insensitive), the certificate chain passes Verify() and the
+                // signed digest matches the file. Any check failing blocks the launch.
+                if((subject.IndexOf("AnyDesk",StringComparison.OrdinalIgnoreCase)<0 && subject.IndexOf("philandro",StringComparison.OrdinalIgnoreCase)<0) || !certificate.Verify() || !signedDigest.SequenceEqual(digest))
                     throw new InvalidOperationException("A assinatura digital do instalador não corresponde ao AnyDesk.");
                 // UseShellExecute lets Windows apply its usual elevation prompt to the installer.
                 Process.Start(new ProcessStartInfo { FileName=destination, UseShellExecute=true });
@@ -305,6 +315,7 @@ namespace CentralSuporte
         /// </summary>
         private void BuildLogin()
         {
+            foreach (Control control in Controls.Cast<Control>().ToArray()) control.Dispose();
             Controls.Clear();
             var left = new Panel
             {
@@ -651,7 +662,7 @@ namespace CentralSuporte
                 using (var http = new System.Net.Http.HttpClient())
                 using (var stream = new System.IO.MemoryStream(await http.GetByteArrayAsync(url)))
                 {
-                    Image image = Image.FromStream(stream);
+                    using (Image image = Image.FromStream(stream))
                     if (_logo != null)
                     {
                         // The image is copied into a new Bitmap because an Image from FromStream

@@ -64,9 +64,14 @@ namespace CentralSuporte
                 profile.SupportText = GetText(data, "texto_suporte", profile.SupportText);
                 profile.DeviceKey = GetText(data, "chave_dispositivo", profile.DeviceKey);
                 // The token comes from device.dat, not from JSON. If it fails to unprotect or
-                // validate, the exception skips every later step, so the colours and logo keep
-                // their defaults.
-                profile.ClientToken = DeviceCredential.Load(AppDomain.CurrentDomain.BaseDirectory);
+                // validate, the token stays empty and the colours and logo below still apply.
+                try
+                {
+                    profile.ClientToken = DeviceCredential.Load(AppDomain.CurrentDomain.BaseDirectory);
+                }
+                catch
+                {
+                }
                 // An empty or unparsable colour string keeps the default colour.
                 profile.PrimaryColor = ParseColor(GetText(data, "cor_primaria", string.Empty), profile.PrimaryColor);
                 profile.AccentColor = ParseColor(GetText(data, "cor_destaque", string.Empty), profile.AccentColor);

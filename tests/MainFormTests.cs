@@ -39,7 +39,7 @@ namespace CentralSuporte.Tests
             return TestProfile.OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(box => box.Text == caption));
         }
 
-        /// <summary>"Baixar AnyDesk", answered "Sim" in its question box.</summary>
+        /// <summary>"Baixar AnyDesk", with its question box answered Yes.</summary>
         private static void DownloadAnyDesk(MainForm form)
         {
             MethodInfo download = typeof(MainForm).GetMethod("DownloadAndRunAnyDeskAsync", BindingFlags.NonPublic | BindingFlags.Instance);

@@ -84,7 +84,7 @@ namespace CentralSuporte
             {
                 CreateHandle();
                 base.SetVisibleCore(false);
-                var link = InitializeDeviceAsync();
+                _ = InitializeDeviceAsync();
                 return;
             }
             base.SetVisibleCore(value);
@@ -249,7 +249,7 @@ namespace CentralSuporte
                 using(var http=new HttpClient()){ byte[] content=await http.GetByteArrayAsync("https://download.anydesk.com/AnyDesk.exe"); File.WriteAllBytes(destination,content); }
                 // CreateFromSignedFile throws when the file has no Authenticode signature. That
                 // exception reaches the catch below, and the installer is not started.
-                var certificate=new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(destination));
+                var certificate=new X509Certificate2(X509Certificate.CreateFromSignedFile(destination));
                 string subject=certificate.Subject ?? string.Empty;
                 // The signature must also cover this very file: the signed data passes its
                 // signer's check, and the Authenticode digest it holds equals the file's own, the
@@ -659,8 +659,8 @@ namespace CentralSuporte
         {
             try
             {
-                using (var http = new System.Net.Http.HttpClient())
-                using (var stream = new System.IO.MemoryStream(await http.GetByteArrayAsync(url)))
+                using (var http = new HttpClient())
+                using (var stream = new MemoryStream(await http.GetByteArrayAsync(url)))
                 {
                     using (Image image = Image.FromStream(stream))
                     if (_logo != null)
